@@ -49,11 +49,11 @@ namespace WpfApp1
             }
             string passwordHash = GetSha256Hash(password);
 
-            string connectionString = "Host=db-server.example;Port=5432;Database=dbwork;Username=draritro_ia;Password=<password>"; //статическая строка подключения.
+            ConnectionString = Environment.GetEnvironmentVariable("DBWORK_CONNECTION") ?? "Host=db-server.example;Port=5432;Database=dbwork;Username=draritro_ia;Password=<password>"; //строка подключения из DBWORK_CONNECTION, иначе статическая.
 
             try
             {
-                using (NpgsqlConnection connection = new NpgsqlConnection(connectionString))
+                using (NpgsqlConnection connection = new NpgsqlConnection(ConnectionString))
                 {
                     connection.Open();
 

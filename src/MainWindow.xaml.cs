@@ -13,8 +13,14 @@ namespace WpfApp1
 
             _userRole = userRole;
 
+            SearchProductsView searchProductsView = new SearchProductsView();
+            SearchProductsTab.Content = searchProductsView;
+
             ProductsView productsView = new ProductsView(_userRole);
             ProductsTab.Content = productsView;
+
+            DictionariesView dictionariesView = new DictionariesView();
+            DictionariesTab.Content = dictionariesView;
         }
     }
 }

@@ -7,7 +7,7 @@ namespace WpfApp1.Views
 {
     public partial class DictionariesView:System.Windows.Controls.UserControl
     {
-        private const string ConnectionString = "Host=db-server.example;Port=5432;Database=dbwork;Username=draritro_ia;Password=<password>";
+        private static string ConnectionString => LoginWindow.ConnectionString;
 
         public DictionariesView()
         {

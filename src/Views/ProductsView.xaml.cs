@@ -10,8 +10,7 @@ namespace WpfApp1.Views
     {
         private readonly string _userRole;
         // Строка подключения к базе данных
-        private const string ConnectionString = "Host=db-server.example;Port=5432;Database=dbwork;" +
-            "Username=draritro_ia;Password=<password>";
+        private static string ConnectionString => LoginWindow.ConnectionString;
 
         public ProductsView(string userRole)
         {
