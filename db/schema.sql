@@ -51,14 +51,12 @@ JOIN draritro_ia.processing_methods m ON m.method_id = d.method_id;
 
 CREATE VIEW draritro_ia.v_products_by_details AS
 SELECT
-    d.detail_id,
-    p.product_name AS "Изделие",
-    d.detail_name AS "Деталь",
-    m.method_name AS "Метод обработки",
-    d.operation_number AS "Операция",
-    d.quantity AS "Количество",
-    d.time_norm AS "Норма времени",
-    d.quantity * d.time_norm AS "Общее время"
-FROM draritro_ia.details d
-JOIN draritro_ia.products p ON p.product_id = d.product_id
-JOIN draritro_ia.processing_methods m ON m.method_id = d.method_id;
+    "Код детали" AS detail_id,
+    "Изделие",
+    "Деталь",
+    "Метод обработки",
+    "№ операции" AS "Операция",
+    "Количество",
+    "Норма времени",
+    "Общее время"
+FROM draritro_ia.v_details_dictionary;
