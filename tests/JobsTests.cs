@@ -162,12 +162,12 @@ namespace WpfApp1.Tests
 
             Assert.Single(RowsWhere(Fill(Query(file, "DISTINCT")), "detail_id", detailId));
 
-            DataTable found = Fill(Query(file, "v_products_by_details"), "@detail_id", detailId);
+            DataRow[] found = Fill(Query(file, "v_products_by_details"), "@detail_id", detailId).Rows.Cast<DataRow>().ToArray();
 
-            Assert.Equal(new[] { firstProduct, firstProduct, secondProduct }, found.Rows.Cast<DataRow>().Select(row => row["Изделие"]));
-            Assert.Equal(new object[] { 10, 20, 5 }, found.Rows.Cast<DataRow>().Select(row => row["Операция"]));
-            Assert.All(found.Rows.Cast<DataRow>(), row => Assert.Equal(detailName, row["Деталь"]));
-            Assert.Equal(new[] { 0.50m, 4.5m, 8m }, found.Rows.Cast<DataRow>().Select(row => (decimal)row["Общее время"]));
+            Assert.Equal(new[] { firstProduct, firstProduct, secondProduct }, found.Select(row => row["Изделие"]));
+            Assert.Equal(new object[] { 10, 20, 5 }, found.Select(row => row["Операция"]));
+            Assert.All(found, row => Assert.Equal(detailName, row["Деталь"]));
+            Assert.Equal(new[] { 0.50m, 4.5m, 8m }, found.Select(row => (decimal)row["Общее время"]));
         }
 
         [Fact]
