@@ -173,7 +173,7 @@ namespace WpfApp1.Tests
         [Fact]
         public void Dictionaries_ShowDetailsAndMethods()
         {
-            string file = "Views/DetailsView.xaml.cs";
+            string file = "Views/DictionariesView.xaml.cs";
             int detailId = Random.Shared.Next(1, int.MaxValue);
             string productName = UniqueName("Изделие");
             string methodName = UniqueName("Метод");
