@@ -327,7 +327,7 @@ namespace WpfApp1.Views
                     }
                 }
             }
-            catch (PostgresException ex) when (ex.SqlState == "23503")
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.ForeignKeyViolation)
             {
                 MessageBox.Show(
                     "Нельзя удалить изделие, потому что оно используется в таблице деталей.\n\n" +
